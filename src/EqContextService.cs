@@ -78,11 +78,18 @@ namespace Plugin.App.Services
 
             // The hash is taken over the indented JSON of the ElectronicQueue config. Any change
             // to that section, even formatting of a value, yields a new hash for clients to
-            // detect.
+            // detect, and is published at once.
             _staticContextHash = _configurationService.Get().ElectronicQueue.ToJson(Formatting.Indented).ToSha256Hash();
 
             _configChangedSub = _configurationService.Changed
-                .Subscribe(x => _staticContextHash = x.ElectronicQueue.ToJson(Formatting.Indented).ToSha256Hash());
+                .Subscribe(x =>
+                {
+                    lock (_dynamicContextLock)
+                    {
+                        _staticContextHash = x.ElectronicQueue.ToJson(Formatting.Indented).ToSha256Hash();
+                        NotifyChanged();
+                    }
+                });
 
             DynamicContext = new ElectronicQueueDynamicContext
             {
@@ -188,12 +195,9 @@ namespace Plugin.App.Services
                 // Лояльность меняем в базе МП но с запозданием, а Front API не дает подписаться на обновления тегов
                 var firstInProgress =
                     DynamicContext.Queue.InProgress.FirstOrDefault(x => x.Id == args.Entity.Id);
-                // The client info is rewritten if either list holds a different ClientId for this
-                // order. An order is in only one list, so the lookup in the other list yields
-                // null, which differs from clientId. In practice this branch then runs on nearly
-                // every order change, and NotifyChanged's JSON comparison filters out the
-                // unchanged results.
-                if (firstInProgress?.ClientId != clientId ||
+                // The client info is rewritten only if neither list holds this client for the
+                // order.
+                if (firstInProgress?.ClientId != clientId &&
                     DynamicContext.Queue.Ready.FirstOrDefault(x => x.Id == args.Entity.Id)?.ClientId != clientId)
                 {
                     _logger.Information("Из заказа {Num}:{Id} удалили клиента.", args.Entity.Number, args.Entity.Id);
@@ -379,15 +383,13 @@ namespace Plugin.App.Services
 
         private void NotifyChanged(bool force = false)
         {
-            // The static hash is copied in before serializing, so a configuration change alone is
-            // caught only when some later NotifyChanged call runs. The config subscription itself
-            // publishes nothing.
+            // The static hash is copied in before serializing; the config subscription calls this
+            // on every configuration change.
             DynamicContext.StaticContextHash = _staticContextHash;
 
             var newJson = JsonConvert.SerializeObject(DynamicContext);
             // Re-serializing the whole context and comparing it with the last published JSON drops
-            // change events that leave the state the same. The comparison runs before Version is
-            // incremented, so the version never takes part in it.
+            // change events that leave the state the same.
             if (newJson == _lastContextJson && !force)
             {
                 return;
@@ -397,13 +399,14 @@ namespace Plugin.App.Services
             // within one Generation. Generation is random per service instance, so a restart is
             // visible even though Version starts again at 0.
             DynamicContext.Version++;
+            newJson = JsonConvert.SerializeObject(DynamicContext);
             _dynamicContextChanged.OnNext(DynamicContext);
 
             _logger.Verbose("[{ServiceName}] Сработало событие изменения контекста электронной очереди: \n{Context}", nameof(EqContextService),
                 JsonConvert.SerializeObject(DynamicContext, Newtonsoft.Json.Formatting.Indented));
 
-            // The stored JSON is taken before the increment. The next comparison therefore matches
-            // on content alone, even though the published object carries the new Version.
+            // The stored JSON is the published context, new Version included, so the next call
+            // matches it when nothing else changed.
             _lastContextJson = newJson;
         }
 
