@@ -7,23 +7,20 @@ namespace Plugin.App.Extensions
 {
     public static class KitchenOrderExtensions
     {
-        public static bool IsInProgress(this IKitchenOrder order)
-            => IsInProgress(CountedStatuses(order.Items.Select(x => (x.Deleted, x.ProcessingStatus))));
+        public static bool IsInProgress(this IKitchenOrder order) => IsInProgress(CountedStatuses(order));
 
-        public static bool IsReady(this IKitchenOrder order)
-            => IsReady(CountedStatuses(order.Items.Select(x => (x.Deleted, x.ProcessingStatus))));
+        public static bool IsReady(this IKitchenOrder order) => IsReady(CountedStatuses(order));
 
-        public static bool IsInProgress(this QueueOrderSummary summary)
-            => IsInProgress(CountedStatuses(summary.KitchenOrder.Items.Select(x => (x.Deleted, x.ProcessingStatus))));
+        public static bool IsInProgress(this QueueOrderSummary summary) => IsInProgress(CountedStatuses(summary));
 
-        public static bool IsReady(this QueueOrderSummary summary)
-            => IsReady(CountedStatuses(summary.KitchenOrder.Items.Select(x => (x.Deleted, x.ProcessingStatus))));
+        public static bool IsReady(this QueueOrderSummary summary) => IsReady(CountedStatuses(summary));
 
-        private static List<KitchenOrderItemProcessingStatus> CountedStatuses(
-            IEnumerable<(bool Deleted, KitchenOrderItemProcessingStatus Status)> items)
-        {
-            return items.Where(x => !x.Deleted).Select(x => x.Status).ToList();
-        }
+        // Deleted items don't count.
+        private static List<KitchenOrderItemProcessingStatus> CountedStatuses(IKitchenOrder order)
+            => order.Items.Where(x => !x.Deleted).Select(x => x.ProcessingStatus).ToList();
+
+        private static List<KitchenOrderItemProcessingStatus> CountedStatuses(QueueOrderSummary summary)
+            => summary.KitchenOrder.Items.Where(x => !x.Deleted).Select(x => x.ProcessingStatus).ToList();
 
         private static bool IsReady(List<KitchenOrderItemProcessingStatus> statuses)
         {
