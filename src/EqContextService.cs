@@ -193,11 +193,9 @@ namespace Plugin.App.Services
             {
                 // Если тега не было, но он был добавлен в МП,
                 // Лояльность меняем в базе МП но с запозданием, а Front API не дает подписаться на обновления тегов
-                var firstInProgress =
-                    DynamicContext.Queue.InProgress.FirstOrDefault(x => x.Id == args.Entity.Id);
                 // The client info is rewritten only if neither list holds this client for the
                 // order.
-                if (firstInProgress?.ClientId != clientId &&
+                if (DynamicContext.Queue.InProgress.FirstOrDefault(x => x.Id == args.Entity.Id)?.ClientId != clientId &&
                     DynamicContext.Queue.Ready.FirstOrDefault(x => x.Id == args.Entity.Id)?.ClientId != clientId)
                 {
                     _logger.Information("Из заказа {Num}:{Id} удалили клиента.", args.Entity.Number, args.Entity.Id);
@@ -428,13 +426,7 @@ namespace Plugin.App.Services
                 return null;
             }
 
-            var client = _operationService.TryGetClientById(clientId);
-            if (client is null)
-            {
-                return null;
-            }
-
-            return client;
+            return _operationService.TryGetClientById(clientId);
         }
 
         private static QueueOrderItem ToQueueOrderItem(QueueOrderSummary summary)
