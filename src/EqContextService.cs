@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using LazyCache;
 using Plugin.App.Extensions;
 using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
@@ -52,7 +53,7 @@ namespace Plugin.App.Services
         private readonly INotificationService _notificationService;
         private readonly IOperationService _operationService;
         private readonly ILoyaltyService _loyaltyService;
-        private readonly LazyCache.IAppCache _appCache;
+        private readonly IAppCache _appCache;
         private readonly ILogger _logger;
         private readonly Guid _terminalId;
 
@@ -64,7 +65,7 @@ namespace Plugin.App.Services
             IOperationService operationService,
             ILoyaltyService loyaltyService,
             IDeviceService deviceService,
-            LazyCache.IAppCache appCache,
+            IAppCache appCache,
             ILogger logger)
         {
             _externalDataService = externalDataService;
@@ -401,7 +402,7 @@ namespace Plugin.App.Services
             _dynamicContextChanged.OnNext(DynamicContext);
 
             _logger.Verbose("[{ServiceName}] Сработало событие изменения контекста электронной очереди: \n{Context}", nameof(EqContextService),
-                JsonConvert.SerializeObject(DynamicContext, Newtonsoft.Json.Formatting.Indented));
+                JsonConvert.SerializeObject(DynamicContext, Formatting.Indented));
 
             // The stored JSON is the published context, new Version included, so the next call
             // matches it when nothing else changed.
